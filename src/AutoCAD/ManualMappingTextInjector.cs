@@ -1,0 +1,39 @@
+using System.Text.RegularExpressions;
+
+namespace QuareRio.AutoCAD;
+
+internal static class ManualMappingTextInjector
+{
+    internal static string Inject(string raw,string rimLabels,string invertLabels)
+    {
+        var result=raw??string.Empty;
+        // Rim labels are replaced before invert labels; an invert label matching text in "GROUND
+        // LEVEL=" would also rewrite it.
+        result=ReplaceLabels(result,SplitLabels(rimLabels),"GROUND LEVEL=");
+        result=ReplaceLabels(result,SplitLabels(invertLabels),"INVERT LEVEL=");
+        return result;
+    }
+
+    internal static bool ContainsAny(string raw,string labels)=>SplitLabels(labels).Any(label=>(raw??string.Empty).IndexOf(label,StringComparison.OrdinalIgnoreCase)>=0);
+
+    private static string ReplaceLabels(string value,IEnumerable<string>labels,string canonical)
+    {
+        var result=value;
+        // Longer labels are replaced first so a label that contains a shorter one is not
+        // half-replaced by it.
+        foreach(var label in labels.OrderByDescending(x=>x.Length))
+        {
+            // Consumes an optional colon or equals sign and surrounding spaces, so "RL : 10.5"
+            // becomes "GROUND LEVEL=10.5".
+            var pattern=Regex.Escape(label)+@"\s*[:=]?\s*";
+            result=Regex.Replace(result,pattern,canonical,RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
+        }
+        return result;
+    }
+
+    private static IEnumerable<string> SplitLabels(string value)=>(value??string.Empty)
+        .Split([',',';','|'],StringSplitOptions.RemoveEmptyEntries)
+        .Select(x=>x.Trim())
+        .Where(x=>x.Length>0)
+        .Distinct(StringComparer.OrdinalIgnoreCase);
+}
