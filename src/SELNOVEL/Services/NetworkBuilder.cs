@@ -467,7 +467,7 @@ namespace QuareRio.SELNOVEL.Services
                 var match = PartLookup.FindSizeAcrossFamilies(
                     tr,
                     options.SelectedPartsList.Id,
-                    DomainType.PipeStructure,
+                    DomainType.Structure,
                     targetDiaMm,
                     out var dumpStr);
 

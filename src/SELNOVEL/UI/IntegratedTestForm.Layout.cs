@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using QuareRio.SELNOVEL.Services;
-using QuareRio.SELNOVEL.Settings;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace QuareRio.SELNOVEL.UI;

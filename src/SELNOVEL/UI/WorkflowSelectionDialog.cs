@@ -11,7 +11,7 @@ namespace QuareRio.SELNOVEL.UI;
 /// </summary>
 public sealed class WorkflowSelectionDialog : QuareRioThemedForm
 {
-    /// <summary>The choice the user made: Export, BuildNetworkFromCsv, or BuildNetworkFromDrawing.</summary>
+    /// <summary>The choice the user made: ExportCsv, BuildFromCsv, or BuildFromDrawing.</summary>
     public IntegratedWorkflow SelectedWorkflow { get; private set; }
 
     public WorkflowSelectionDialog()
@@ -90,9 +90,9 @@ public sealed class WorkflowSelectionDialog : QuareRioThemedForm
                 // Drawing is checked. The three radios share the panel, so only one can be checked
                 // at a time.
                 SelectedWorkflow =
-                    rbExport.Checked ? IntegratedWorkflow.Export :
-                    rbBuildDrawing.Checked ? IntegratedWorkflow.BuildNetworkFromDrawing :
-                    IntegratedWorkflow.BuildNetworkFromCsv;
+                    rbExport.Checked ? IntegratedWorkflow.ExportCsv :
+                    rbBuildDrawing.Checked ? IntegratedWorkflow.BuildFromDrawing :
+                    IntegratedWorkflow.BuildFromCsv;
                 DialogResult = System.Windows.Forms.DialogResult.OK;
                 Close();
             };
