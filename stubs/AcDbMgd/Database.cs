@@ -81,6 +81,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
         public string Filename { get; private set; } = "";
         public ObjectId BlockTableId => Objects.Values.OfType<BlockTable>().Select(t => t.ObjectId).FirstOrDefault();
+        /// <summary>The current layer. Layers are only names here (Entity.Layer, "0" by default), so it has no object: null.</summary>
+        public ObjectId Clayer => ObjectId.Null;
 
         /// <summary>Reads a stand-in drawing (JSON) into this database.</summary>
         public void ReadDwgFile(string fileName)

@@ -148,6 +148,14 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectId PartFamilyId { get; set; }
         public ObjectId PartSizeId { get; set; }
         public string PartSizeName { get; set; } = "";
+        [JsonInclude] internal List<ObjectId> ProfileViewIds { get; set; } = new List<ObjectId>();
+        /// <summary>Draws the part in a profile view (once).</summary>
+        public void AddToProfileView(ObjectId profileViewId)
+        {
+            if (!(Database.Get(profileViewId, false) is ProfileView)) throw new AcException(ErrorStatus.InvalidInput, "eInvalidInput: not a profile view");
+            if (!ProfileViewIds.Contains(profileViewId)) ProfileViewIds.Add(profileViewId);
+        }
+        public ObjectIdCollection GetProfileViewsDisplayingMe() => new ObjectIdCollection(ProfileViewIds.Where(id => !id.IsErased));
     }
 
     public sealed class Structure : Part
@@ -276,10 +284,4 @@ namespace Autodesk.Civil.DatabaseServices
         public static ObjectId Create(Database db, string name) => db.Add(new TinSurface { Name = name }, ObjectId.Null);
         public void AddTriangle(Point3d a, Point3d b, Point3d c) => Triangles.Add(new[] { a.X, a.Y, a.Z, b.X, b.Y, b.Z, c.X, c.Y, c.Z });
     }
-
-    public sealed class Alignment : Feature { }
-
-    public sealed class Profile : Feature { }
-
-    public sealed class ProfileView : Feature { }
 }
