@@ -910,7 +910,7 @@ private void BuildNetworkFromCsvPath(
                     {
                         // Build network + pipes + structures + connections
                         networkBuilder = new NetworkBuilder();
-                        networkBuilder.Build(doc, tr, civDoc, rows, opts, opts.NetworkName, (m, d, t) => progressReporter.Report(m, d, t));
+                        networkBuilder.Build(db, tr, civDoc, rows, opts, opts.NetworkName, (m, d, t) => progressReporter.Report(m, d, t));
                         summary.TotalPipesCreated = networkBuilder.CreatedPipeCount;
                         summary.TotalManholesCreated = networkBuilder.CreatedManholeCount;
                         summary.AddBuilderMessages(networkBuilder.Log);
