@@ -27,7 +27,11 @@ namespace QuareRio.SELNOVEL.Help
             }
             try
             {
-                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+                // Mono's shell execute can't hand a document to its viewer, so on Linux the desktop's
+                // opener (xdg-open) is asked directly.
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false }
+                    : new ProcessStartInfo(path) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
