@@ -113,6 +113,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
         public IEnumerator<ObjectId> GetEnumerator() => VertexIds.GetEnumerator();
+        [JsonIgnore] public override Point3d StartPoint { get => ((Vertex2d)Database.Get(VertexIds[0], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
+        [JsonIgnore] public override Point3d EndPoint { get => Closed ? StartPoint : ((Vertex2d)Database.Get(VertexIds[VertexIds.Count - 1], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
     }
 
     public class Vertex2d : Entity
@@ -135,6 +137,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
         public IEnumerator<ObjectId> GetEnumerator() => VertexIds.GetEnumerator();
+        [JsonIgnore] public override Point3d StartPoint { get => ((PolylineVertex3d)Database.Get(VertexIds[0], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
+        [JsonIgnore] public override Point3d EndPoint { get => Closed ? StartPoint : ((PolylineVertex3d)Database.Get(VertexIds[VertexIds.Count - 1], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
     }
 
     public class PolylineVertex3d : Entity
