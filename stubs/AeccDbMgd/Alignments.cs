@@ -101,7 +101,7 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonInclude] internal ObjectId LabelSetId { get; set; }
         /// <summary>Station, elevation; in station order.</summary>
         [JsonInclude] internal List<double[]> Points { get; set; } = new List<double[]>();
-        public ProfilePVICollection PVIs => new ProfilePVICollection(this);
+        [JsonIgnore] public ProfilePVICollection PVIs => new ProfilePVICollection(this);
 
         internal bool Insert(double station, double elevation)
         {
