@@ -76,7 +76,7 @@ internal sealed class LateralNetworkBuilder
         foreach (var edge in validation.ValidEdges)
         {
             requiredBlockIds.Add(edge.Start.Id);
-            if (edge.End.Kind == LateralNodeKind.BlockOutfall)
+            if (edge.End.Kind == LateralNodeKind.LateralBlock)
                 requiredBlockIds.Add(edge.End.Id);
         }
 
@@ -392,8 +392,8 @@ internal sealed class LateralNetworkBuilder
         {
             // Edges to existing main structures are ignored; only block-to-block links shape the
             // order.
-            if (edge.Start.Kind != LateralNodeKind.BlockOutfall ||
-                edge.End.Kind != LateralNodeKind.BlockOutfall ||
+            if (edge.Start.Kind != LateralNodeKind.LateralBlock ||
+                edge.End.Kind != LateralNodeKind.LateralBlock ||
                 !requiredBlockIds.Contains(edge.Start.Id) ||
                 !requiredBlockIds.Contains(edge.End.Id))
                 continue;

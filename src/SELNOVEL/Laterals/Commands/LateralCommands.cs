@@ -60,7 +60,7 @@ public sealed class LateralCommands
                     }
                 }
             }
-            catch (Exception error)
+            catch (System.Exception error)
             {
                 // Counts are zeroed so the summary reports no created parts after a failure. The
                 // builder's earlier messages stay, and the rollback error is added after them.
@@ -74,7 +74,7 @@ public sealed class LateralCommands
             using var summary = new LateralBuildSummaryDialog(builder.Report);
             Application.ShowModalDialog(summary);
         }
-        catch (Exception error)
+        catch (System.Exception error)
         {
             editor.WriteMessage("\nLANBETRO-GPN-LATERALS: read-only scan failed - " + error.Message);
             Application.ShowAlertDialog("Build Laterals could not complete the read-only scan.\n\n" + error.Message);
