@@ -96,8 +96,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) => Vertices.Insert(index, new[] { pt.X, pt.Y, bulge });
         public double GetBulgeAt(int index) => index >= 0 && index < Vertices.Count ? Vertices[index][2] : throw new AcException(ErrorStatus.InvalidIndex, "eInvalidIndex");
         public Point3d GetPoint3dAt(int index) => index >= 0 && index < Vertices.Count ? new Point3d(Vertices[index][0], Vertices[index][1], Elevation) : throw new AcException(ErrorStatus.InvalidIndex, "eInvalidIndex");
-        public override Point3d StartPoint { get => GetPoint3dAt(0); set => throw new AcException(ErrorStatus.NotApplicable); }
-        public override Point3d EndPoint { get => Closed ? GetPoint3dAt(0) : GetPoint3dAt(Vertices.Count - 1); set => throw new AcException(ErrorStatus.NotApplicable); }
+        [JsonIgnore] public override Point3d StartPoint { get => GetPoint3dAt(0); set => throw new AcException(ErrorStatus.NotApplicable); }
+        [JsonIgnore] public override Point3d EndPoint { get => Closed ? GetPoint3dAt(0) : GetPoint3dAt(Vertices.Count - 1); set => throw new AcException(ErrorStatus.NotApplicable); }
         internal override IEnumerable<Point3d> ExtentPoints() => Enumerable.Range(0, Vertices.Count).Select(GetPoint3dAt);
     }
 
