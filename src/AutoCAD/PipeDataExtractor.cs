@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -44,7 +43,7 @@ internal sealed class PipeDataExtractor
         foreach(var id in ids)
         {
             if(transaction.GetObject(id,OpenMode.ForRead) is not Curve curve||curve is not(Line or Polyline or Polyline2d or Polyline3d))continue;
-            var diameter=Diameter(curve.Layer);
+            var diameter=QuareRio.SELNOVEL.Laterals.Scanning.LateralDrawingScanner.ExtractDiameterFromLayer(curve.Layer);
             var start=Nearest(manholes,curve.StartPoint);
             var end=Nearest(manholes,curve.EndPoint);
             if(diameter==null||start==null||end==null||ReferenceEquals(start,end))continue;
@@ -63,15 +62,5 @@ internal sealed class PipeDataExtractor
     private Manhole? Nearest(List<Manhole> manholes,Point3d point)=>manholes
         .Select(m=>(m,Distance:Math.Sqrt((m.Position.X-point.X)*(m.Position.X-point.X)+(m.Position.Y-point.Y)*(m.Position.Y-point.Y))))
         .Where(x=>x.Distance<=_settings.EndTolerance).OrderBy(x=>x.Distance).Select(x=>x.m).FirstOrDefault();
-    /// <summary>
-    /// The layer name gives the diameter as LateralDrawingScanner reads it: the first number above
-    /// 50, fraction dropped, so "SEW-2-150.5" gives 150.
-    /// </summary>
-    private static double? Diameter(string layer)
-    {
-        foreach(Match match in Regex.Matches(layer??string.Empty,@"\d+(?:\.\d+)?"))
-            if(double.TryParse(match.Value,NumberStyles.Float,CultureInfo.InvariantCulture,out var value)&&value>50.0)return Math.Truncate(value);
-        return null;
-    }
     private static string Text(double? value)=>value?.ToString("0.###",CultureInfo.InvariantCulture)??string.Empty;
 }

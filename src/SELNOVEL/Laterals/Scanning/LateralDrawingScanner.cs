@@ -369,7 +369,7 @@ namespace QuareRio.SELNOVEL.Laterals.Scanning
         /// For example, "SEW-2-150.5" gives 150, because 2 is skipped. Values of 50 or less are
         /// ignored, and null is returned when no number qualifies.
         /// </summary>
-        private static double? ExtractDiameterFromLayer(string layerName)
+        internal static double? ExtractDiameterFromLayer(string layerName)
         {
             var matches = System.Text.RegularExpressions.Regex.Matches(layerName ?? string.Empty, "\\d+(?:\\.\\d+)?");
             foreach (System.Text.RegularExpressions.Match match in matches)
