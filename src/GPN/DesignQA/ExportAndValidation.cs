@@ -6,6 +6,16 @@ using System.Text.Json;
 namespace QuareRio.GPN.DesignQA;
 public sealed class SlopeRule { public double DiameterMm { get; set; } public double MinimumSlopePercent { get; set; } }
 public sealed class CustomSlopeProfile { public string Name { get; set; } = "Custom Profile"; public List<SlopeRule> Rules { get; set; } = new(); public override string ToString() => Name; }
+public interface IMinimumSlopeStandard { string Name { get; } bool TryGetMinimumSlope(double diameterMm, out double percent); }
+/// <summary>
+/// The standard of a custom profile: the rule whose diameter matches the pipe's, compared after
+/// rounding to 3 decimals as SlopeProfileStore.Valid does. A diameter with no rule gives false.
+/// </summary>
+public sealed class CustomSlopeStandard(CustomSlopeProfile p) : IMinimumSlopeStandard
+{
+    public string Name => p.Name;
+    public bool TryGetMinimumSlope(double d, out double v) { var r = p.Rules.FirstOrDefault(x => Math.Round(x.DiameterMm, 3) == Math.Round(d, 3)); v = r?.MinimumSlopePercent ?? 0; return r is not null; }
+}
 public sealed class OneOverDiameterStandard : IMinimumSlopeStandard
 {
     public string Name => "Default – 1/D Rule";
