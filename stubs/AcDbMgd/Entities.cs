@@ -59,7 +59,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Point3d Position { get; set; }
         public string TextString { get; set; } = "";
-        public double Height { get; set; } = 1;
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
         public override void TransformBy(Matrix3d transform) => Position = Position.TransformBy(transform);
     }
@@ -74,7 +73,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Location { get; set; }
         /// <summary>Raw contents with AutoCAD's formatting codes (\P, {\f...;}, ...).</summary>
         public string Contents { get; set; } = "";
-        public double TextHeight { get; set; } = 1;
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { Location };
         public override void TransformBy(Matrix3d transform) => Location = Location.TransformBy(transform);
     }
@@ -106,12 +104,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         [JsonInclude] internal List<ObjectId> VertexIds { get; set; } = new List<ObjectId>();
         public bool Closed { get; set; }
-        public ObjectId AppendVertex(Vertex2d vertex)
-        {
-            var id = Database.Add(vertex, ObjectId);
-            VertexIds.Add(id);
-            return id;
-        }
         public IEnumerator<ObjectId> GetEnumerator() => VertexIds.GetEnumerator();
         [JsonIgnore] public override Point3d StartPoint { get => ((Vertex2d)Database.Get(VertexIds[0], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
         [JsonIgnore] public override Point3d EndPoint { get => Closed ? StartPoint : ((Vertex2d)Database.Get(VertexIds[VertexIds.Count - 1], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
@@ -119,8 +111,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Vertex2d : Entity
     {
-        public Vertex2d() { }
-        public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent) { Position = position; Bulge = bulge; }
         public Point3d Position { get; set; }
         public double Bulge { get; set; }
     }
@@ -130,12 +120,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         [JsonInclude] internal List<ObjectId> VertexIds { get; set; } = new List<ObjectId>();
         public bool Closed { get; set; }
-        public ObjectId AppendVertex(PolylineVertex3d vertex)
-        {
-            var id = Database.Add(vertex, ObjectId);
-            VertexIds.Add(id);
-            return id;
-        }
         public IEnumerator<ObjectId> GetEnumerator() => VertexIds.GetEnumerator();
         [JsonIgnore] public override Point3d StartPoint { get => ((PolylineVertex3d)Database.Get(VertexIds[0], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
         [JsonIgnore] public override Point3d EndPoint { get => Closed ? StartPoint : ((PolylineVertex3d)Database.Get(VertexIds[VertexIds.Count - 1], false)).Position; set => throw new AcException(ErrorStatus.NotApplicable); }
@@ -143,8 +127,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class PolylineVertex3d : Entity
     {
-        public PolylineVertex3d() { }
-        public PolylineVertex3d(Point3d position) { Position = position; }
         public Point3d Position { get; set; }
     }
 

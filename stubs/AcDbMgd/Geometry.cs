@@ -10,9 +10,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public double Z { get; }
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
         public override string ToString() => Point3d.Format(X, Y, Z);
     }
 

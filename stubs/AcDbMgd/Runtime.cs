@@ -2,7 +2,7 @@
 namespace Autodesk.AutoCAD.Runtime
 {
     [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, Session = 8 }
+    public enum CommandFlags { Modal = 0, UsePickSet = 2 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
@@ -19,7 +19,7 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
-    public enum ErrorStatus { OK = 0, NullObjectId, WasErased, InvalidInput, NotApplicable, PointNotOnEntity, OutOfRange, KeyNotFound, DuplicateKey, NotInDatabase, InvalidIndex }
+    public enum ErrorStatus { OK = 0, NullObjectId, WasErased, InvalidInput, NotApplicable, PointNotOnEntity, KeyNotFound, DuplicateKey, NotInDatabase, InvalidIndex }
 
     public class Exception : System.Exception
     {
