@@ -140,7 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Database _database;
         private readonly Stack<Transaction> _open = new Stack<Transaction>();
         internal TransactionManager(Database database) { _database = database; }
-        public Transaction TopTransaction => _open.Count > 0 ? _open.Peek() : null;
         public Transaction StartTransaction()
         {
             var tr = new Transaction(_database, this);

@@ -45,7 +45,6 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         private List<T> Items => _db.All<T>().ToList();
         public int Count => Items.Count;
         public ObjectId this[int index] => Items[index].ObjectId;
-        public ObjectId this[string name] => Items.FirstOrDefault(s => s.Name == name)?.ObjectId ?? throw new AcException(ErrorStatus.KeyNotFound, "eKeyNotFound: " + name);
     }
 
     public sealed class LabelSetStylesRoot
@@ -110,29 +109,14 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonInclude] internal List<ObjectId> SizeIds { get; set; } = new List<ObjectId>();
         public int PartSizeCount => SizeIds.Count;
         public ObjectId this[int index] => SizeIds[index];
-        public ObjectId AddPartSize(PartSize size)
-        {
-            var id = Database.Add(size, ObjectId);
-            SizeIds.Add(id);
-            return id;
-        }
     }
 
     public sealed class PartsList : DBObject
     {
-        public PartsList() { }
         public string Name { get; set; } = "";
         [JsonInclude] internal List<ObjectId> FamilyIds { get; set; } = new List<ObjectId>();
         public ObjectIdCollection GetPartFamilyIdsByDomain(DomainType domain)
             => new ObjectIdCollection(FamilyIds.Where(id => ((PartFamily)Database.Get(id, false)).Domain == domain));
-        public ObjectId AddPartFamily(PartFamily family)
-        {
-            var id = Database.Add(family, ObjectId);
-            FamilyIds.Add(id);
-            return id;
-        }
-        /// <summary>Adds a parts list to the drawing (what a template or the Parts List editor does in Civil 3D).</summary>
-        public static ObjectId Create(Database db, string name) => db.Add(new PartsList { Name = name }, ObjectId.Null);
     }
 
     /// <summary>Common base of the Civil objects that carry a name and description.</summary>
@@ -194,7 +178,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double InnerDiameterOrWidth { get; set; }
         public ObjectId StartStructureId { get; set; }
         public ObjectId EndStructureId { get; set; }
-        public double Length2D => Math.Sqrt(Math.Pow(End.X - Start.X, 2) + Math.Pow(End.Y - Start.Y, 2));
         internal double InvertAt(Point3d p) => (p.DistanceTo(Start) <= p.DistanceTo(End) ? Start.Z : End.Z) - InnerDiameterOrWidth / 2;
 
         /// <summary>Connects one end of the pipe to a structure of the same network.</summary>
@@ -279,9 +262,5 @@ namespace Autodesk.Civil.DatabaseServices
         }
     }
 
-    public sealed class TinSurface : Surface
-    {
-        public static ObjectId Create(Database db, string name) => db.Add(new TinSurface { Name = name }, ObjectId.Null);
-        public void AddTriangle(Point3d a, Point3d b, Point3d c) => Triangles.Add(new[] { a.X, a.Y, a.Z, b.X, b.Y, b.Z, c.X, c.Y, c.Z });
-    }
+    public sealed class TinSurface : Surface { }
 }
