@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 
@@ -27,11 +26,7 @@ namespace QuareRio.SELNOVEL.Help
             }
             try
             {
-                // Mono's shell execute can't hand a document to its viewer, so on Linux the desktop's
-                // opener (xdg-open) is asked directly.
-                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
-                    ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false }
-                    : new ProcessStartInfo(path) { UseShellExecute = true });
+                QuareRio.SELNOVEL.Services.ReferenceDocumentService.OpenDocument(path);
             }
             catch (Exception ex)
             {

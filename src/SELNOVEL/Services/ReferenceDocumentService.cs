@@ -29,9 +29,20 @@ namespace QuareRio.SELNOVEL.Services
             string path = GetReferencePath(standard);
             if (!File.Exists(path))
                 throw new FileNotFoundException("Reference PDF was not found. Expected location:\n" + path, path);
+            OpenDocument(path);
+        }
+
+        /// <summary>
+        /// Hands a document to whatever viewer is associated with it. Mono's shell execute can't, so
+        /// on Linux the desktop's opener (xdg-open) is asked directly.
+        /// </summary>
+        internal static void OpenDocument(string path)
+        {
             // UseShellExecute hands the PDF to whatever viewer is associated with it; without it,
             // Process.Start cannot open a document file.
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false }
+                : new ProcessStartInfo(path) { UseShellExecute = true });
         }
     }
 }
