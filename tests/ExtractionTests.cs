@@ -107,6 +107,8 @@ public class ExtractionTests
         var mixed = Parse(doc, new AnnotationMappingProfile { CoordinateSource = CoordinateMappingSource.EastingNorthingLabels }, ids);
         Assert.Equal("MH-5:104.5/102.8@10,20 A7:105/101@30,40 MH-8:50.5/48@500.25,700.5", Show(mixed));
         Assert.All(mixed, m => Assert.Equal("MANUAL-MAPPING", m.Source));
+        // The default outlet label is put in canonical form once; the shorter INV does not match inside it again.
+        Assert.Equal("MH-9\nGROUND LEVEL=100.2\nINVERT LEVEL=98.5", ManualMappingTextInjector.Inject("MH-9\nFL 100.2\nOUTLET: 98.5", "FL", new AnnotationMappingProfile().InvertLabels));
     }
 
     [Fact]
@@ -143,6 +145,14 @@ public class ExtractionTests
         AnnotationMappingProfileStore.Delete("site");
         AnnotationMappingProfileStore.Delete("missing");
         Assert.Equal(new[] { "Other" }, AnnotationMappingProfileStore.Load().Select(p => p.ProfileName));
+
+        // A file that cannot be read lists nothing, and a save or delete leaves it as it is.
+        File.WriteAllText(AnnotationMappingProfileStore.FilePath, "[{\"ProfileName\":\"Old\"");
+        Assert.Empty(AnnotationMappingProfileStore.Load());
+        Assert.ThrowsAny<Exception>(() => AnnotationMappingProfileStore.Save(new AnnotationMappingProfile { ProfileName = "New" }));
+        Assert.ThrowsAny<Exception>(() => AnnotationMappingProfileStore.Delete("Old"));
+        Assert.Equal("[{\"ProfileName\":\"Old\"", File.ReadAllText(AnnotationMappingProfileStore.FilePath));
+        File.Delete(AnnotationMappingProfileStore.FilePath);
     }
 
     [Fact]

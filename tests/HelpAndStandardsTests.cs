@@ -57,6 +57,24 @@ public sealed class HelpAndStandardsTests : IDisposable
         Assert.Equal(1800, StructureSizeSchedule.GetTargetStructureDiameterMm(SpecStandard.Custom, 400));
     }
 
+    [Fact]
+    public void CustomStandardEditorWarnsOfAStoredFileThatCouldNotBeRead()
+    {
+        const string overlapping = "[{\"PipeDiameterFrom\":100,\"PipeDiameterTo\":300,\"ManholeDiameter\":1200},{\"PipeDiameterFrom\":250,\"PipeDiameterTo\":600,\"ManholeDiameter\":1500}]";
+        File.WriteAllText(CustomStandardStore.FilePath, overlapping);
+        CustomStandardStore.Load();
+        string? warning = null;
+        using var editor = new CustomStandardEditor();
+        Drive(() => editor.ShowDialog(),
+            (f => f.Text == "LANBETRO-GPN", f => { warning = f.Text; f.Close(); }),
+            (f => f is CustomStandardEditor, f => Click(f, "Cancel")));
+
+        Assert.Equal("LANBETRO-GPN", warning);
+        Assert.Empty(CustomStandardStore.Rules);
+        Assert.Contains("overlap", CustomStandardStore.LoadError);
+        Assert.Equal(overlapping, File.ReadAllText(CustomStandardStore.FilePath));
+    }
+
     [Theory]
     [InlineData("Export CSV", IntegratedWorkflow.ExportCsv)]
     [InlineData("Build Network From Current Drawing", IntegratedWorkflow.BuildFromDrawing)]

@@ -43,6 +43,9 @@ public class NetworkBuildTests
         Assert.StartsWith("Line 4: expected 12 columns, found 2.", errors[0]);
         Assert.StartsWith("Line 5:", errors[1]);
         Assert.Throws<FileNotFoundException>(() => CsvNetworkReader.Read("/nonexistent.csv", out _));
+        // A decimal comma is an error, not a thousands separator.
+        Assert.False(PipeNetworkCsvRow.TryParse(new[] { "L", "1,5", "MH-1", "1", "2", "", "3", "MH-2", "4", "5", "", "6" }, 9, out _, out var commaError));
+        Assert.StartsWith("Line 9:", commaError);
     }
 
     [Fact]

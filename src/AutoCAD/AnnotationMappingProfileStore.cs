@@ -5,12 +5,16 @@ internal static class AnnotationMappingProfileStore
 {
     public static string FilePath { get; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuareRio", "LANBETRO-GPN", "annotation-mappings.json");
     private static readonly object Sync = new();
-    public static List<AnnotationMappingProfile> Load()
+    /// <summary>
+    /// A file that cannot be read gives an empty list, or throws when throwOnError is set, as Save
+    /// and Delete ask so that they never write over profiles they could not read.
+    /// </summary>
+    public static List<AnnotationMappingProfile> Load(bool throwOnError = false)
     {
         lock (Sync)
         {
             try { return System.IO.File.Exists(FilePath) ? JsonSerializer.Deserialize<List<AnnotationMappingProfile>>(System.IO.File.ReadAllText(FilePath)) ?? new() : new(); }
-            catch { return new(); }
+            catch when (!throwOnError) { return new(); }
         }
     }
     /// <summary>
@@ -22,7 +26,7 @@ internal static class AnnotationMappingProfileStore
         if (profile is null || string.IsNullOrWhiteSpace(profile.ProfileName)) return;
         // The lock only covers Load. The read, change and write here are not under one lock, so
         // two saves running at once can lose one of the changes.
-        var all = Load();
+        var all = Load(throwOnError: true);
         all.RemoveAll(x => string.Equals(x.ProfileName, profile.ProfileName, StringComparison.OrdinalIgnoreCase));
         all.Add(profile);
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
@@ -34,7 +38,7 @@ internal static class AnnotationMappingProfileStore
     /// </summary>
     public static void Delete(string name)
     {
-        var all = Load();
+        var all = Load(throwOnError: true);
         all.RemoveAll(x => string.Equals(x.ProfileName, name, StringComparison.OrdinalIgnoreCase));
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath)!);
         System.IO.File.WriteAllText(FilePath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));

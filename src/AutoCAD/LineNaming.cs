@@ -27,7 +27,7 @@ internal static class LineNaming
         }
         if(n.StartsWith("OF"))
         {
-            var suffix=name[2..];
+            var suffix=name[2..].TrimStart('-');
             return suffix.Length==0||suffix.All(char.IsDigit) ? "OF Line" : "OF-"+suffix;
         }
         return name;

@@ -18,17 +18,14 @@ internal static class ManualMappingTextInjector
 
     private static string ReplaceLabels(string value,IEnumerable<string>labels,string canonical)
     {
-        var result=value;
-        // Longer labels are replaced first so a label that contains a shorter one is not
-        // half-replaced by it.
-        foreach(var label in labels.OrderByDescending(x=>x.Length))
-        {
-            // Consumes an optional colon or equals sign and surrounding spaces, so "RL : 10.5"
-            // becomes "GROUND LEVEL=10.5".
-            var pattern=Regex.Escape(label)+@"\s*[:=]?\s*";
-            result=Regex.Replace(result,pattern,canonical,RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
-        }
-        return result;
+        // All labels go in one pass, longer ones first, so a label that contains a shorter one is
+        // not half-replaced by it and the text a replacement wrote is not matched again.
+        var alternatives=labels.OrderByDescending(x=>x.Length).Select(Regex.Escape).ToList();
+        if(alternatives.Count==0)return value;
+        // Consumes an optional colon or equals sign and surrounding spaces, so "RL : 10.5"
+        // becomes "GROUND LEVEL=10.5".
+        var pattern="(?:"+string.Join("|",alternatives)+@")\s*[:=]?\s*";
+        return Regex.Replace(value,pattern,canonical,RegexOptions.IgnoreCase|RegexOptions.CultureInvariant);
     }
 
     private static IEnumerable<string> SplitLabels(string value)=>(value??string.Empty)

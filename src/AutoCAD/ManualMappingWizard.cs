@@ -75,8 +75,8 @@ internal sealed class ManualMappingWizard:QuareRioThemedForm
         Display(new AnnotationMappingProfile());
         ListSaved(null);
         open.Click+=(_,_)=>{if(AnnotationMappingProfileStore.Load().FirstOrDefault(x=>string.Equals(x.ProfileName,saved.SelectedItem as string,StringComparison.OrdinalIgnoreCase)) is {}found)Display(found);};
-        save.Click+=(_,_)=>{var profile=Read();AnnotationMappingProfileStore.Save(profile);ListSaved(profile.ProfileName);};
-        delete.Click+=(_,_)=>{if(saved.SelectedItem is string selected){AnnotationMappingProfileStore.Delete(selected);ListSaved(null);}};
+        save.Click+=(_,_)=>Store(()=>{var profile=Read();AnnotationMappingProfileStore.Save(profile);ListSaved(profile.ProfileName);});
+        delete.Click+=(_,_)=>Store(()=>{if(saved.SelectedItem is string selected){AnnotationMappingProfileStore.Delete(selected);ListSaved(null);}});
         ok.Click+=(_,_)=>{Profile=Read();DialogResult=DialogResult.OK;Close();};
         cancel.Click+=(_,_)=>{DialogResult=DialogResult.Cancel;Close();};
         AcceptButton=ok;
@@ -98,6 +98,13 @@ internal sealed class ManualMappingWizard:QuareRioThemedForm
             NameLabel=nameLabel.Text,RimLabel=rimLabel.Text,InvertLabels=invertLabels.Text,EastingLabel=eastingLabel.Text,NorthingLabel=northingLabel.Text,
             AttributeNameTag=nameTag.Text,AttributeRimTag=rimTag.Text,AttributeInvertTags=invertTags.Text,AttributeEastingTag=eastingTag.Text,AttributeNorthingTag=northingTag.Text
         };
+        // A failed save or delete, such as over a saved-profiles file that cannot be read, leaves
+        // the file as it is and shows the reason.
+        void Store(Action change)
+        {
+            try{change();}
+            catch(Exception error){MessageBox.Show(this,"The saved profiles were not changed:\n"+error.Message+"\n"+AnnotationMappingProfileStore.FilePath,"LANBETRO-PDE",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
+        }
         void ListSaved(string? select)
         {
             saved.Items.Clear();

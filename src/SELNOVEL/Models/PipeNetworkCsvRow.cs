@@ -74,16 +74,17 @@ namespace QuareRio.SELNOVEL.Models
         }
 
         /// <summary>
-        /// The invariant culture requires a dot as the decimal point, whatever the system locale.
+        /// The invariant culture requires a dot as the decimal point, whatever the system locale, and
+        /// no thousands separator is allowed, so a comma is an error.
         /// </summary>
         private static double ParseD(string s) =>
-            double.Parse(s.Trim(), CultureInfo.InvariantCulture);
+            double.Parse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
 
         private static double? ParseDNullable(string s)
         {
             s = s?.Trim();
             if (string.IsNullOrEmpty(s)) return null;
-            return double.Parse(s, CultureInfo.InvariantCulture);
+            return double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -17,6 +17,12 @@ namespace QuareRio.SELNOVEL.Services
 
         public static string FilePath { get; }
 
+        /// <summary>
+        /// Why the stored file could not be read at the last Load, or null when it was read, is
+        /// missing or has since been saved.
+        /// </summary>
+        public static string LoadError { get; private set; }
+
         public static IReadOnlyList<SizingRule> Rules
         {
             // Returns clones under the lock so callers cannot change the stored rules.
@@ -36,6 +42,7 @@ namespace QuareRio.SELNOVEL.Services
             lock (Sync)
             {
                 // A missing file means no rules rather than an error.
+                LoadError = null;
                 if (!File.Exists(FilePath)) { _rules = new List<SizingRule>(); return; }
                 try
                 {
@@ -44,9 +51,10 @@ namespace QuareRio.SELNOVEL.Services
                     if (error != null) throw new InvalidDataException("Invalid custom standard file: " + error);
                     _rules = rules.OrderBy(r => r.PipeDiameterFrom).Select(r => r.Clone()).ToList();
                 }
-                catch
+                catch (Exception ex)
                 {
                     _rules = new List<SizingRule>();
+                    LoadError = ex.Message;
                 }
             }
         }
@@ -63,8 +71,8 @@ namespace QuareRio.SELNOVEL.Services
             string json = JsonSerializer.Serialize(copy, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(FilePath, json);
             // The in-memory rules are replaced only after the file write succeeds, so a failed
-            // write leaves both unchanged.
-            lock (Sync) { _rules = copy; }
+            // write leaves both unchanged. The file now holds these rules, so no load error stands.
+            lock (Sync) { _rules = copy; LoadError = null; }
         }
 
         /// <summary>

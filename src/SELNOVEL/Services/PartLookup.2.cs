@@ -122,8 +122,9 @@ namespace QuareRio.SELNOVEL.Services
             if (!m.Success)
                 return null;
 
-            // Strip thousands separators before parsing; locale-independent.
-            string raw = m.Groups[1].Value.Replace(",", "");
+            // A structure name's comma separates thousands and is stripped; a pipe name's comma is
+            // its decimal separator. Locale-independent.
+            string raw = isPipe ? m.Groups[1].Value.Replace(',', '.') : m.Groups[1].Value.Replace(",", "");
 
             // Only the first match in the name is used; with NumberStyles.Any and the invariant
             // culture, a value such as "1180" always parses the same way whatever the machine

@@ -83,16 +83,16 @@ public sealed class BuildSummaryDialog : QuareRioThemedForm
 
         Label successLabel = new()
         {
-            Text = "SUCCESS",
+            Text = report.HasFatalErrors ? "COMPLETED WITH ERRORS" : "SUCCESS",
             Font = label,
-            ForeColor = green,
+            ForeColor = statusColor,
             Left = S(18),
             Top = S(88),
             AutoSize = true
         };
 
         Controls.Add(successLabel);
-        Controls.Add(new Panel { Left = S(18), Top = S(111), Width = S(684), Height = 1, BackColor = green });
+        Controls.Add(new Panel { Left = S(18), Top = S(111), Width = S(684), Height = 1, BackColor = statusColor });
 
         void AddMetric(string labelText, string value, int x)
         {

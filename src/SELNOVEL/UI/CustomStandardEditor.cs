@@ -31,6 +31,10 @@ public sealed class CustomStandardEditor : QuareRioThemedForm
         // The editor works on clones, so adds, edits and deletes stay local until Save succeeds;
         // Cancel or closing the form leaves the stored rules untouched.
         _rules = CustomStandardStore.Rules.Select(r => r.Clone()).ToList();
+        // A stored file that could not be read shows here as no rules; the user is told before
+        // a save replaces it.
+        if (CustomStandardStore.LoadError != null)
+            Shown += (s, e) => MessageBox.Show(this, "The stored custom standard could not be read and is not shown:\n" + CustomStandardStore.LoadError + "\n\nSaving replaces it.\n" + CustomStandardStore.FilePath, "LANBETRO-GPN", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
         AutoScaleMode = AutoScaleMode.None;
         Text = "LANBETRO-GPN | Custom Structure Sizing Standard";

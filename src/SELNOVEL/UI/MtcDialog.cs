@@ -23,6 +23,7 @@ namespace QuareRio.SELNOVEL.UI
             var bold = new Font("Segoe UI", 10f, FontStyle.Bold);
             var title = new Font("Segoe UI", 16f, FontStyle.Bold);
             var small = new Font("Segoe UI", 8f, FontStyle.Italic);
+            Disposed += (s, e) => { normal.Dispose(); bold.Dispose(); title.Dispose(); small.Dispose(); };
 
             // Automatic scaling is off because every position and size already passes through S.
             // With both active, the dialog would be scaled twice.

@@ -15,6 +15,7 @@ internal sealed class MtcMessageDialog : QuareRioThemedForm
         Font bodyFont = new Font("Segoe UI", 10F);
         Font buttonFont = new Font("Segoe UI", 10F, FontStyle.Bold);
         Font titleFont = new Font("Segoe UI", 15F, FontStyle.Bold);
+        Disposed += (s, e) => { bodyFont.Dispose(); buttonFont.Dispose(); titleFont.Dispose(); };
 
         // Automatic scaling is off because every position and size is already multiplied by scale,
         // so WinForms must not scale again.

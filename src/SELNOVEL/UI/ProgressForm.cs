@@ -30,6 +30,7 @@ public class ProgressForm : QuareRioThemedForm
         var fTitle = new System.Drawing.Font("Segoe UI", 15, System.Drawing.FontStyle.Bold);
         var fSmall = new System.Drawing.Font("Segoe UI", 9);
         var fFoot = new System.Drawing.Font("Segoe UI", 7.5f, System.Drawing.FontStyle.Italic);
+        Disposed += (s, e) => { fBase.Dispose(); fBold.Dispose(); fTitle.Dispose(); fSmall.Dispose(); fFoot.Dispose(); };
 
         // Automatic scaling is off so the P() sizes are not scaled a second time by WinForms.
         AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;

@@ -40,6 +40,7 @@ public sealed class LateralCommands
             if (Application.ShowModalDialog(settings) != System.Windows.Forms.DialogResult.OK || settings.Result == null || settings.Validation == null)
                 return;
             var builder = new LateralNetworkBuilder();
+            var buildCommitted = false;
             try
             {
                 // Both transactions run under the document lock, so the elevation pass sees the
@@ -50,6 +51,7 @@ public sealed class LateralCommands
                     {
                         builder.Build(document.Database, transaction, snapshot, settings.Result, settings.Validation);
                         transaction.Commit();
+                        buildCommitted = true;
                     }
                     // Elevations are finalised in a separate transaction that starts only after
                     // the build transaction has committed.
@@ -62,13 +64,17 @@ public sealed class LateralCommands
             }
             catch (System.Exception error)
             {
-                // Counts are zeroed so the summary reports no created parts after a failure. The
+                // Counts are zeroed only when the build transaction was rolled back; once it has
+                // committed, its parts stay and only the elevation transaction is rolled back. The
                 // builder's earlier messages stay, and the rollback error is added after them.
-                builder.Report.StructuresCreated = 0;
-                builder.Report.StructuresReused = 0;
-                builder.Report.PipesCreated = 0;
-                builder.Report.PipesConnectedAtBothEnds = 0;
-                builder.Report.Messages.Add(new LateralBuildMessage { IsError = true, Item = "Build transaction", Message = "The transaction was rolled back: " + error.Message });
+                if (!buildCommitted)
+                {
+                    builder.Report.StructuresCreated = 0;
+                    builder.Report.StructuresReused = 0;
+                    builder.Report.PipesCreated = 0;
+                    builder.Report.PipesConnectedAtBothEnds = 0;
+                }
+                builder.Report.Messages.Add(new LateralBuildMessage { IsError = true, Item = buildCommitted ? "Elevation transaction" : "Build transaction", Message = "The transaction was rolled back: " + error.Message });
             }
             // The summary dialog is shown whether the build succeeded or failed.
             using var summary = new LateralBuildSummaryDialog(builder.Report);
